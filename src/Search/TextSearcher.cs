@@ -1,0 +1,139 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace AutoMate.Tasks.Search
+{
+    public class TextSearcher : ISearcher
+    {
+        private Boolean m_IsSearchUp = false;
+        private int m_LastOccurrencePosition = 0;
+        public string SearchText
+        {
+            get;
+            private set;
+        }
+
+        public int LocationIndex
+        {
+            get;
+            private set;
+        }
+
+        public int MatchLength
+        {
+            get;
+            private set;
+        }
+
+        public void Reset()
+        {
+            if (m_IsSearchUp)
+            {
+                // Backward searching starts at int.MaxValue, which Find changes to the text length
+                // before searching.
+                m_LastOccurrencePosition = int.MaxValue;
+            }
+            else
+            {
+                m_LastOccurrencePosition = 0;
+            }
+        }
+
+        public void SwitchDirection()
+        {
+            if (SearchText != null)
+            {
+                // Moving the resume point over the last match keeps the reverse search from
+                // finding that same match again.
+                if (!m_IsSearchUp && m_LastOccurrencePosition != int.MaxValue && m_LastOccurrencePosition > MatchLength)
+                {
+                    m_LastOccurrencePosition -= MatchLength;
+                }
+                else if (m_IsSearchUp && m_LastOccurrencePosition != 0 && m_LastOccurrencePosition + MatchLength + 1 < SearchText.Length)
+                {
+                    m_LastOccurrencePosition += MatchLength;
+                }
+            }
+        }
+
+        public Boolean SetSearchText(String fulltext, Boolean isSearchUp)
+        {
+            m_IsSearchUp = isSearchUp;
+            SearchText = fulltext;
+            Reset();
+            return true;
+        }
+
+        public Boolean Find(String text, Boolean regex, Boolean backwards, Boolean ignorecase, Boolean wholewords)
+        {
+            m_IsSearchUp = backwards;
+            // Going forward, a position past the end is clamped so Substring and IndexOf stay in
+            // range.
+            if (!m_IsSearchUp && m_LastOccurrencePosition > SearchText.Length)
+            {
+                m_LastOccurrencePosition = SearchText.Length;
+            }
+            else if (m_IsSearchUp && (m_LastOccurrencePosition == 0 || m_LastOccurrencePosition == int.MaxValue))
+            {
+                m_LastOccurrencePosition = SearchText.Length;
+            }
+
+            if (wholewords)
+            {
+                regex = true;
+                // Wraps the pattern in whitespace or edge lookarounds; the text is not escaped, so
+                // its regex characters take effect.
+                text = String.Format("(?:(?<=^|\\s)(?=\\S)|(?<=\\S|^)(?=\\s)){0}(?:(?<=\\S)(?=\\s|$)|(?<=\\s)(?=\\S|$))", text);
+            }
+            int index = -1;
+            LocationIndex = MatchLength = -1;
+            if (regex)
+            {
+                Match m;
+                if (m_IsSearchUp)
+                {
+                    String newtext = SearchText.Substring(0, m_LastOccurrencePosition);
+                    m = Regex.Match(newtext, text, RegexOptions.RightToLeft | (ignorecase ? RegexOptions.IgnoreCase : RegexOptions.None));
+                }
+                else
+                {
+                    // Forward regex runs on the tail, so m.Index is relative and gets the start
+                    // position added back.
+                    m = Regex.Match(SearchText.Substring(m_LastOccurrencePosition), text, ignorecase ? RegexOptions.IgnoreCase : RegexOptions.None);
+                }
+                if (m.Success)
+                {
+                    index = m_IsSearchUp ? m.Index : m.Index + m_LastOccurrencePosition;
+                    MatchLength = m.Value.Length;
+                    // Advances past the match going forward and stops at its start going backward,
+                    // so repeated calls walk through every match.
+                    m_LastOccurrencePosition = m_IsSearchUp ? index : index + MatchLength;
+                }
+            }
+            else
+            {
+                // An empty search text always matches at the current position, so the search does
+                // not advance.
+                index = m_IsSearchUp ? SearchText.Substring(0, m_LastOccurrencePosition).LastIndexOf(text, ignorecase ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture) : SearchText.IndexOf(text, m_LastOccurrencePosition, ignorecase ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture);
+                MatchLength = text.Length;
+                if (index != -1)
+                    m_LastOccurrencePosition = m_IsSearchUp ? index : index + MatchLength;
+            }
+
+            if (index != -1)
+            {
+                LocationIndex = index;
+                return true;
+            }
+            else return false;
+        }
+
+        /// <summary>
+        /// Plain text is read only here; this always reports nothing replaced.
+        /// </summary>
+        public Boolean Replace(String replacement)
+        {
+            return false;
+        }
+    }
+}
