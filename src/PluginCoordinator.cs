@@ -207,9 +207,8 @@ namespace AutoMate.Tasks
 
         public ActivityInfo GetActivityInfo(AmlParam amlParam, out bool FoundAction)
         {
-			// Always true; the flag reports nothing about whether a match was found.
-			FoundAction = true;
-            return GetActivityInfo(amlParam);
+			// FoundAction is true when an action's tag matched, even if none of its activities did.
+            return GetActivityInfo(amlParam.ActionTag, amlParam.ActivityId, out FoundAction);
         }
 
         public ActivityInfo GetActivityInfo(AmlParam amlParam)
@@ -217,11 +216,12 @@ namespace AutoMate.Tasks
             string actionName = amlParam.ActionTag;
 			string activityName = amlParam.ActivityId;
 
-            return GetActivityInfo(actionName, activityName);
+            return GetActivityInfo(actionName, activityName, out _);
         }
 
-        internal ActivityInfo GetActivityInfo(string actionName, string activityName)
+        internal ActivityInfo GetActivityInfo(string actionName, string activityName, out bool FoundAction)
         {
+            FoundAction = false;
             // Else, case and break are activities of the if, select-case and loop actions, so the
             // tag is mapped onto its owning action first.
             if(string.Equals(actionName, "amelse", StringComparison.InvariantCultureIgnoreCase))
@@ -255,6 +255,7 @@ namespace AutoMate.Tasks
                 // inside it matches.
                 if (string.Equals(actionInfo.Tag, actionName, StringComparison.InvariantCultureIgnoreCase))
                 {
+                    FoundAction = true;
                     if(string.IsNullOrEmpty(activityName))
                     {
                         // With no activity name, the default activity is used unless an activity
