@@ -734,12 +734,9 @@ public class DefaultTaskSerializer : TaskSerializer
                                     // The block's own step is counted before its children, so a
                                     // region limit includes the block node itself.
                                     stepsRead++;
-                                    var subBlockSteps = ReadNodes(xmlNode, 0, int.MaxValue, subblockRoot, pc, ref stepsRead);
-                                    // The children are read from xmlNode, not from parent. Adding
-                                    // their count to i still moves the position in the parent's
-                                    // list.
-                                    i += subBlockSteps;
-                                    readsUsed += subBlockSteps;
+                                    // The children are read from xmlNode, not from parent, so the
+                                    // position in the parent's list moves on by this node alone.
+                                    ReadNodes(xmlNode, 0, int.MaxValue, subblockRoot, pc, ref stepsRead);
 
                                     step = subblockRoot;
                                     break;
@@ -919,9 +916,7 @@ public class DefaultTaskSerializer : TaskSerializer
                                 {
                                     var subblockRoot = new ExecutableBlock(block, xmlNode.OuterXml.Remove(xmlNode.OuterXml.IndexOf(xmlNode.InnerXml)));
                                     stepsRead++;
-                                    var subBlockSteps = ReadNodes(xmlNode, 0, int.MaxValue, subblockRoot, pc, ref stepsRead);
-                                    i += subBlockSteps;
-                                    readsUsed += subBlockSteps;
+                                    ReadNodes(xmlNode, 0, int.MaxValue, subblockRoot, pc, ref stepsRead);
 
                                     step = subblockRoot;
                                     break;

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AutoMate.Tasks.Serializers;
+using Xunit;
+
+namespace AutoMate.Tasks.Tests
+{
+    public class LegacySerializerTests
+    {
+        static readonly string LegacyTask = string.Join(Environment.NewLine,
+            "<AMTASK>",
+            "\t<AMTASKHEAD>",
+            "\t\t<TASKINFO TASKVERSION=\"10.0.0.32\" />",
+            "\t\t<ATTACHMENTINFO ATTACHMENTID=\"{a1}\" ATTACHMENTPATH=\"/tmp/data.bin\" ATTACHMENTNAME=\"data.bin\" ATTACHMENTDESCRIPTION=\"\" ATTACHMENTDATE=\"46000.5\" />",
+            "\t</AMTASKHEAD>",
+            "\t<AMTASKVARIABLES>",
+            "\t\t<AMTASKVARIABLE NAME=\"count\" DESCRIPTION=\"\" DEFAULT=\"0\" />",
+            "\t</AMTASKVARIABLES>",
+            "\t<AMFUNCTION NAME=\"Main\" ACCESS=\"private\">",
+            "\t\t<!-- AMREGION NAME=\"Check\" COLLAPSE=\"no\" LENGTH=\"4\" -->",
+            "\t\t<AMIF EXPRESSION=\"1\">",
+            "\t\t\t<AMVARIABLE NAME=\"a\" />",
+            "\t\t\t<AMVARIABLE NAME=\"b\" />",
+            "\t\t</AMIF>",
+            "\t\t<AMVARIABLE NAME=\"c\" />",
+            "\t\t<AMVARIABLE NAME=\"d\" />",
+            "\t\t<AMLABEL LABELNAME=\"here\" />",
+            "\t\t<!--",
+            "<AMVARIABLE NAME=\"off\" />",
+            "-->",
+            "\t\t<!--plain note-->",
+            "\t\t<AMVARIABLE NAME=\"e\" />",
+            "\t</AMFUNCTION>",
+            "\t<ATTACHMENTSSET>",
+            "\t\t<MIMEATTACHMENT ATTACHMENTID=\"{a1}\" ATTACHMENTSIZE=\"3\">AQID</MIMEATTACHMENT>",
+            "\t</ATTACHMENTSSET>",
+            "</AMTASK>");
+
+        static readonly string[] ExpectedSteps =
+        {
+            "Region Check",
+            " ExecutableBlock <AMIF EXPRESSION=\"1\">",
+            "  ExecutableStep <AMVARIABLE NAME=\"a\" />",
+            "  ExecutableStep <AMVARIABLE NAME=\"b\" />",
+            "ExecutableStep <AMVARIABLE NAME=\"c\" />",
+            "ExecutableStep <AMVARIABLE NAME=\"d\" />",
+            "Label here",
+            "ExecutableStep disabled <AMVARIABLE NAME=\"off\" />",
+            "Comment plain note",
+            "ExecutableStep <AMVARIABLE NAME=\"e\" />"
+        };
+
+        /// <summary>
+        /// One line for each step: its depth, type, state and markup, body or name.
+        /// </summary>
+        internal static List<string> Describe(IEnumerable<IStep> steps, int depth = 0)
+        {
+            var lines = new List<string>();
+            foreach (var step in steps)
+            {
+                var text = step is Label label ? label.Name
+                    : step is ExecutableStep executable ? executable.Aml
+                    : step is Comment comment ? comment.Body
+                    : step is Region region ? region.Description : "";
+                lines.Add(new string(' ', depth) + step.GetType().Name + (step.IsDisabled ? " disabled " : " ") + text);
+                if (step is IStepBlock block)
+                    lines.AddRange(Describe(block.Steps, depth + 1));
+            }
+            return lines;
+        }
+
+        [Fact]
+        public void LegacyTaskReadsSavesAndReadsAgain()
+        {
+            var pc = new PluginCoordinator(AppContext.BaseDirectory);
+            var serializer = new DefaultTaskSerializer();
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".aml");
+            File.WriteAllText(path, LegacyTask);
+
+            var task = serializer.Read(new Uri(path), pc);
+            Assert.Equal(ExpectedSteps, Describe(task.GetMainFunction().Steps));
+            Assert.Equal("0", Assert.Single(task.Variables).DefaultValue);
+            Assert.Equal(new byte[] { 1, 2, 3 }, Assert.Single(task.Attachments).Content);
+
+            var again = serializer.Deserialize(serializer.Serialize(task), pc);
+            Assert.Equal(ExpectedSteps, Describe(again.GetMainFunction().Steps));
+            Assert.True(again.Variables[0].Equals(task.Variables[0]));
+            Assert.True(again.Attachments[0].Equals(task.Attachments[0]));
+            Assert.Equal(AccessLevel.Private, again.GetMainFunction().Accessibility);
+            File.Delete(path);
+        }
+    }
+}
