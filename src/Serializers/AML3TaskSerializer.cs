@@ -1558,9 +1558,16 @@ namespace AutoMate.Tasks.Serializers {
 
         public override string Serialize(List<BaseStep> steps) {
             StringBuilder stepString = new StringBuilder();
-            // This loop has no body, so the result is always an empty string.
+            // The steps are written as a function's steps, in the markup that Read(stepsAML, pc)
+            // pastes back.
+            var stepsBlock = new Function();
             foreach (var step in steps) {
+                stepsBlock.Steps.Add(step);
             }
+            XmlDocument stepsDoc = new XmlDocument() { PreserveWhitespace = true };
+            stepsDoc.LoadXml("<PasteSection/>");
+            WriteBlock(stepsDoc.DocumentElement, stepsBlock, false);
+            stepString.Append(stepsDoc.DocumentElement.InnerXml);
             return stepString.ToString();
         }
 

@@ -1016,9 +1016,18 @@ public class DefaultTaskSerializer : TaskSerializer
     {
         var retn = new StringBuilder();
 
+        // The steps are written as a function's steps, in the markup that Read(stepsAML, pc)
+        // pastes back.
+        var stepsBlock = new Function();
         foreach (var x in steps)
         {
+            stepsBlock.Steps.Add(x);
         }
+
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.LoadXml("<PasteSection/>");
+        WriteBlock(doc.DocumentElement, stepsBlock);
+        retn.Append(doc.DocumentElement.InnerXml);
 
         return retn.ToString();
     }

@@ -58,6 +58,24 @@ namespace AutoMate.Tasks.Tests
             File.Delete(path);
         }
 
+        internal static Uri SampleUri = new Uri(Path.Combine(AppContext.BaseDirectory, "sample.aml"));
+
+        [Fact]
+        public void CopiedStepsPasteBackInBothFormats()
+        {
+            var pc = new PluginCoordinator(AppContext.BaseDirectory);
+            var aml3 = new AML3TaskSerializer();
+            var copied = TaskSerializer.DefaultReader.Read(SampleUri, pc).GetMainFunction().Steps;
+
+            var pasted = aml3.Read(aml3.Serialize(copied.Cast<BaseStep>().ToList()), pc);
+            Assert.True(pasted.SequenceEqual(copied));
+
+            var legacy = new DefaultTaskSerializer();
+            var legacyCopied = legacy.Deserialize(LegacySerializerTests.LegacyTask, pc).GetMainFunction().Steps.Cast<BaseStep>().ToList();
+            var legacyPasted = legacy.Read(legacy.Serialize(legacyCopied), pc);
+            Assert.Equal(LegacySerializerTests.ExpectedSteps, LegacySerializerTests.Describe(legacyPasted));
+        }
+
         [Fact]
         public void EncryptedFunctionsNeedTheRightPassword()
         {

@@ -9,7 +9,7 @@ namespace AutoMate.Tasks.Tests
 {
     public class LegacySerializerTests
     {
-        static readonly string LegacyTask = string.Join(Environment.NewLine,
+        internal static readonly string LegacyTask = string.Join(Environment.NewLine,
             "<AMTASK>",
             "\t<AMTASKHEAD>",
             "\t\t<TASKINFO TASKVERSION=\"10.0.0.32\" />",
@@ -38,7 +38,7 @@ namespace AutoMate.Tasks.Tests
             "\t</ATTACHMENTSSET>",
             "</AMTASK>");
 
-        static readonly string[] ExpectedSteps =
+        internal static readonly string[] ExpectedSteps =
         {
             "Region Check",
             " ExecutableBlock <AMIF EXPRESSION=\"1\">",
