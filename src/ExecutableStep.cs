@@ -48,7 +48,7 @@ namespace AutoMate.Tasks
         {
             get
             {
-                // Parsed lazily once; a later Aml assignment does not clear this cached value.
+                // Parsed lazily and kept until the next Aml assignment clears it.
                 if (!string.IsNullOrEmpty(m_Aml) && m_AmlParameters == null)
                     m_AmlParameters = AmPluginComponent.CreateParam(m_Aml);
 
@@ -65,6 +65,7 @@ namespace AutoMate.Tasks
             set
             {
                 m_Aml = value;
+                m_AmlParameters = null;
 
                 try
                 {
