@@ -7,6 +7,7 @@ namespace AutoMate.Tasks.Search
     {
         private Boolean m_IsSearchUp = false;
         private int m_LastOccurrencePosition = 0;
+        private Boolean m_LastMatchFound = false;
         public string SearchText
         {
             get;
@@ -120,6 +121,7 @@ namespace AutoMate.Tasks.Search
                     m_LastOccurrencePosition = m_IsSearchUp ? index : index + MatchLength;
             }
 
+            m_LastMatchFound = index != -1;
             if (index != -1)
             {
                 LocationIndex = index;
@@ -129,10 +131,21 @@ namespace AutoMate.Tasks.Search
         }
 
         /// <summary>
-        /// Plain text is read only here; this always reports nothing replaced.
+        /// Replaces the last match in SearchText; false when the last Find found nothing.
         /// </summary>
         public Boolean Replace(String replacement)
         {
+            if (m_LastMatchFound)
+            {
+                SearchText = SearchText.Substring(0, LocationIndex) + replacement + SearchText.Substring(LocationIndex + MatchLength);
+                m_LastMatchFound = false;
+                // Resumes after the inserted text so a replacement that contains the pattern is
+                // not matched again.
+                m_LastOccurrencePosition = LocationIndex + replacement.Length;
+                return true;
+            }
+
+            MatchLength = LocationIndex = -1;
             return false;
         }
     }
