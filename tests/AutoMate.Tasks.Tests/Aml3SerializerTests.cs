@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using AutoMate.Constructs.v11;
+using AutoMate.Plugins;
 using AutoMate.Tasks.Serializers;
 using Xunit;
 
@@ -74,6 +75,115 @@ namespace AutoMate.Tasks.Tests
             var legacyCopied = legacy.Deserialize(LegacySerializerTests.LegacyTask, pc).GetMainFunction().Steps.Cast<BaseStep>().ToList();
             var legacyPasted = legacy.Read(legacy.Serialize(legacyCopied), pc);
             Assert.Equal(LegacySerializerTests.ExpectedSteps, LegacySerializerTests.Describe(legacyPasted));
+        }
+
+        [Fact]
+        public void RuntimeReadTurnsRegionsIntoComments()
+        {
+            var pc = new PluginCoordinator(AppContext.BaseDirectory);
+            var steps = TaskSerializer.DefaultReader.ReadRuntime(SampleUri, pc).GetMainFunction().Steps;
+
+            Assert.Equal("*RUNTIME REGION COMMENT: Sum", Assert.IsType<Comment>(steps[1]).Body);
+            Assert.IsType<ExecutableBlock>(steps[2]);
+            Assert.Equal("*RUNTIME END REGION COMMENT", Assert.IsType<Comment>(steps[3]).Body);
+            Assert.DoesNotContain(steps, s => s is Region);
+        }
+
+        [Fact]
+        public void FilesThatHoldNoTaskAreTold()
+        {
+            var path = TempPath();
+            Assert.Throws<FileNotFoundException>(() => TaskSerializer.DefaultReader.Read(new Uri(path), null));
+
+            File.WriteAllText(path, "");
+            var empty = TaskSerializer.DefaultReader.Read(new Uri(path), null);
+            Assert.Equal(Path.GetFileName(path), empty.Name);
+            Assert.True(empty.Equals(new Task()));
+
+            File.WriteAllText(path, "<AutoMateTask><TaskFunctions /></AutoMateTask>");
+            var error = Assert.Throws<Exception>(() => TaskSerializer.DefaultReader.Read(new Uri(path), null));
+            Assert.Equal("Not a valid task file format.", error.Message);
+            Assert.Equal("Not a valid task file format.", Assert.Throws<Exception>(() => TaskSerializer.DefaultReader.Deserialize("not markup", null)).Message);
+            File.Delete(path);
+        }
+
+        static string TaskWithSteps(string version, params string[] steps)
+        {
+            return "<AutoMateTask><TaskInfo><Version TaskVersion=\"" + version + "\" MinVersion=\"0.0.0.0\" /></TaskInfo>"
+                + "<ManagedTask><TaskProperties Id=\"7\" Name=\"Nightly\" Path=\"/\" /></ManagedTask>"
+                + "<TaskFunctions><TaskFunction Name=\"Main\"><Steps>" + string.Concat(steps) + "</Steps></TaskFunction></TaskFunctions></AutoMateTask>";
+        }
+
+        [Fact]
+        public void OldErrorAttributesAreMigrated()
+        {
+            var task = TaskSerializer.DefaultReader.Deserialize(TaskWithSteps("22.1.0.64",
+                "<AMVARIABLE NAME=\"a\" AM_EMAILTO=\"ops@example.com\" AM_EMAILFROM=\"bot@example.com\" />",
+                "<AMVARIABLE NAME=\"b\" AM_FAILACTION=\"4\" AM_ONERROR=\"STOP\" AM_GOTO=\"3\" />",
+                "<AMVARIABLE NAME=\"c\" AM_GOTO=\"3\" AM_BREAKLOOP=\"YES\" />",
+                "<AMVARIABLE NAME=\"d\" AM_BREAKLOOP=\"yes\" />",
+                "<AMVARIABLE NAME=\"e\" AM_ONERROR=\"CONTINUE\" AM_GOTOLABEL=\"retry\" />"), null);
+
+            Assert.Equal("Nightly", task.Name);
+            Assert.Equal(new[]
+            {
+                "<AMVARIABLE NAME=\"a\" AM_EMAIL=\"ops@example.com;bot@example.com\" />",
+                "<AMVARIABLE NAME=\"b\" AM_ONERROR=\"CONTINUE\" />",
+                "<AMVARIABLE NAME=\"c\" AM_ONERROR=\"GOTOSTEP\" AM_GOTOSTEP=\"3\" />",
+                "<AMVARIABLE NAME=\"d\" AM_ONERROR=\"BREAKLOOP\" />",
+                "<AMVARIABLE NAME=\"e\" AM_ONERROR=\"GOTOLABEL\" AM_GOTOLABEL=\"retry\" />"
+            }, task.GetMainFunction().Steps.Cast<ExecutableStep>().Select(s => s.Aml));
+        }
+
+        [Activity(Type = ActivityType.Executable, BelongsTo = typeof(RenamedAction))]
+        public class RenamedActivity : ActivityInfo { }
+
+        public class RenamedAction : ActionInfo
+        {
+            public RenamedAction()
+            {
+                Tag = "AMOLDNAME";
+                DefaultActivity = new RenamedActivity();
+                Activities.Add(DefaultActivity);
+            }
+
+            public override string UpgradeAML3(string aml, Version taskVersion)
+            {
+                return aml.Replace("OLDVALUE", "NEWVALUE");
+            }
+        }
+
+        class UpgradingCoordinator : PluginCoordinator
+        {
+            public UpgradingCoordinator() : base(AppContext.BaseDirectory)
+            {
+                ActionTypeMap.Add(typeof(RenamedAction), new RenamedAction());
+            }
+        }
+
+        [Fact]
+        public void StepsOfTasksOlderThanTheUpgradeVersionAreUpgraded()
+        {
+            var pc = new UpgradingCoordinator();
+            var step = "<AMOLDNAME OLDVALUE=\"1\" />";
+
+            var older = TaskSerializer.DefaultReader.Deserialize(TaskWithSteps("22.1.0.63", step), pc);
+            Assert.Equal("<AMOLDNAME NEWVALUE=\"1\" />", ((ExecutableStep)older.GetMainFunction().Steps[0]).Aml);
+            var current = TaskSerializer.DefaultReader.Deserialize(TaskWithSteps("22.1.0.64", step), pc);
+            Assert.Equal(step, ((ExecutableStep)current.GetMainFunction().Steps[0]).Aml);
+        }
+
+        [Fact]
+        public void WithoutCoordinatorIfAndLoopStillNest()
+        {
+            var task = TaskSerializer.DefaultReader.Deserialize(TaskWithSteps("22.1.0.64",
+                "<AMLOOP TIMES=\"2\" />", "<AMIF EXPRESSION=\"1\" />", "<AMELSE />", "<AMIF ACTIVITY=\"end\" />",
+                "<AMLOOP ACTIVITY=\"end\" />", "<AMVARIABLE NAME=\"after\" />"), null);
+
+            var main = task.GetMainFunction();
+            Assert.Equal(2, main.Steps.Count);
+            var loop = Assert.IsType<ExecutableBlock>(main.Steps[0]);
+            Assert.Equal(2, Assert.IsType<ExecutableBlock>(loop.Steps[0]).Steps.Count);
         }
 
         [Fact]
