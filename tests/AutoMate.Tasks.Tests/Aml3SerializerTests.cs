@@ -10,9 +10,9 @@ namespace AutoMate.Tasks.Tests
 {
     public class Aml3SerializerTests
     {
-        static string TempPath(string extension = ".aml")
+        static string TempPath()
         {
-            return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".aml");
         }
 
         [Fact]
@@ -59,7 +59,7 @@ namespace AutoMate.Tasks.Tests
             File.Delete(path);
         }
 
-        internal static Uri SampleUri = new Uri(Path.Combine(AppContext.BaseDirectory, "sample.aml"));
+        static readonly Uri SampleUri = new Uri(Path.Combine(AppContext.BaseDirectory, "sample.aml"));
 
         [Fact]
         public void CopiedStepsPasteBackInBothFormats()
