@@ -675,7 +675,7 @@ public class DefaultTaskSerializer : TaskSerializer
                     var activityId = elem.GetAttribute("ACTIVITY");
 
                     // AMELSE and AMCASE have no tag of their own. They are looked up as activities
-                    // of AMIF and AMSELECT.
+                    // of AMIF and AMSELECTCASE.
                     if (string.Equals(name, "amelse", StringComparison.InvariantCultureIgnoreCase))
                     {
                         name = "AMIF";
@@ -683,7 +683,7 @@ public class DefaultTaskSerializer : TaskSerializer
                     }
                     else if (string.Equals(name, "amcase", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        name = "AMSELECT";
+                        name = "AMSELECTCASE";
                         activityId = "amcase";
                     }
 
@@ -876,7 +876,7 @@ public class DefaultTaskSerializer : TaskSerializer
                     }
                     else if (string.Equals(name, "amcase", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        name = "AMSELECT";
+                        name = "AMSELECTCASE";
                         activityId = "amcase";
                     }
 
@@ -956,6 +956,8 @@ public class DefaultTaskSerializer : TaskSerializer
         int internalNum = 0;
         foreach (var step in steps)
         {
+            // The writer writes no element for an EndRegion, so it is not counted.
+            if (step is EndRegion) continue;
             internalNum++; //content
 
             if (step is IStepBlock block)

@@ -91,5 +91,32 @@ namespace AutoMate.Tasks.Tests
             Assert.Equal(AccessLevel.Private, again.GetMainFunction().Accessibility);
             File.Delete(path);
         }
+
+        [Fact]
+        public void RegionAndSelectCaseFromAml3KeepTheirStepsInLegacyFormat()
+        {
+            var pc = new PluginCoordinator(AppContext.BaseDirectory);
+            var task = TaskSerializer.DefaultReader.Deserialize(string.Join(Environment.NewLine,
+                "<AutoMateTask><TaskInfo><Version TaskVersion=\"22.1.0.64\" AMLVersion=\"3.0\" /></TaskInfo><TaskFunctions><TaskFunction Name=\"Main\"><Steps>",
+                "<AMREGION NAME=\"R\" />",
+                "<AMVARIABLE NAME=\"in\" />",
+                "<AMENDREGION />",
+                "<AMVARIABLE NAME=\"out\" />",
+                "<AMSELECTCASE EXPRESSION=\"%x%\" />",
+                "<AMCASE EXPRESSION=\"1\" />",
+                "<AMVARIABLE NAME=\"a\" />",
+                "<AMCASE EXPRESSION=\"2\" />",
+                "<AMVARIABLE NAME=\"b\" />",
+                "<AMSELECTCASE ACTIVITY=\"end\" />",
+                "<AMVARIABLE NAME=\"after\" />",
+                "</Steps></TaskFunction></TaskFunctions></AutoMateTask>"), pc);
+            // The legacy reader keeps a block's markup as an open tag, where AML 3 closes it.
+            var expected = Describe(task.GetMainFunction().Steps).Where(line => !line.Contains("EndRegion")).Select(line => line.Replace(" />", ">"));
+
+            var legacy = new DefaultTaskSerializer();
+            var again = legacy.Deserialize(legacy.Serialize(task), pc);
+
+            Assert.Equal(expected, Describe(again.GetMainFunction().Steps).Select(line => line.Replace(" />", ">")));
+        }
     }
 }
