@@ -52,9 +52,7 @@ namespace AutoMate.Tasks
 
 		public override int GetHashCode()
 		{
-			// The hash stays reference based, so two equal attachments can still hash differently
-			// in a dictionary.
-			return base.GetHashCode();
+			return HashCode.Combine(Name, Uid, Description);
 		}
 	}
 }

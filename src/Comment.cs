@@ -49,7 +49,7 @@ namespace AutoMate.Tasks
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(Body, StepIndex, IsDisabled, Indentation);
         }
     }
 }

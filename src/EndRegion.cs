@@ -86,7 +86,7 @@ namespace AutoMate.Tasks
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return System.HashCode.Combine(StepIndex, IsDisabled, Aml, Indentation);
 		}
 		/// <summary>
 		/// With no recording id this returns "&lt;AMENDREGION /&gt;"; with "r1" it returns

@@ -89,7 +89,7 @@ namespace AutoMate.Tasks
 		}
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return HashCode.Combine(StepIndex, IsDisabled, Indentation);
 		}
 	}
 }

@@ -121,9 +121,7 @@ namespace AutoMate.Tasks
 
         public override int GetHashCode()
         {
-            // Uses the reference hash from the base, so equal steps may hash differently; avoid
-            // them as dictionary keys by value.
-            return base.GetHashCode();
+            return HashCode.Combine(Aml, StepIndex, IsDisabled, Indentation);
         }
 
         #endregion Overrides

@@ -149,7 +149,7 @@ namespace AutoMate.Tasks
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(Name, Description, ReturnType, Accessibility);
         }
     }
 }

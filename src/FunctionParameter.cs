@@ -51,7 +51,7 @@ namespace AutoMate.Tasks
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return System.HashCode.Combine(Name, Description, Type, IsOptional, DefaultValue);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace AutoMate.Tasks
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return Name == null ? 0 : Name.GetHashCode();
 		}
 	}
 }

@@ -95,7 +95,7 @@ namespace AutoMate.Tasks
 		}
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return HashCode.Combine(Description, StepIndex, RecordingId, IsDisabled, Indentation);
 		}
 
 		public static string GenerateAml(string name, bool isExpanded, string recordingId = null)
@@ -168,13 +168,13 @@ namespace AutoMate.Tasks
 				var match = rx.Match(aml);
 				if (match.Success)
 				{
-					// Undoes SecurityElement.Escape. &amp; is replaced first, so "&amp;lt;"
-					// becomes "&lt;" and then "<".
-					string name = match.Groups[1].Value.Replace("&amp;", "&")
-														.Replace("&quot;", "\"")
+					// Undoes SecurityElement.Escape. &amp; is replaced last, so "&amp;lt;"
+					// becomes "&lt;" and no more.
+					string name = match.Groups[1].Value.Replace("&quot;", "\"")
 														.Replace("&apos;", "'")
 														.Replace("&lt;", "<")
-														.Replace("&gt;", ">");
+														.Replace("&gt;", ">")
+														.Replace("&amp;", "&");
 
 					// int.Parse throws OverflowException for digit runs too large for an int.
 					int? steps = includeSteps ? int.Parse(match.Groups[3].Value) : (int?)null;

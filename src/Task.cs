@@ -248,7 +248,7 @@ namespace AutoMate.Tasks
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(TaskVersionString, MinVersionString, HasManagedTaskProperties, MetaGuid);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace AutoMate.Tasks
 		}
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return HashCode.Combine(Name, Description, DefaultValue, Accessibility, Type, TextType);
 		}
 	}
 }

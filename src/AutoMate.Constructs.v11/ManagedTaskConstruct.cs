@@ -130,7 +130,7 @@ namespace AutoMate.Constructs.v11
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(ID, Name, Path, LogonUsername, LogonDomain, Notes);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace AutoMate.Constructs.v11
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return System.HashCode.Combine(ErrorCode, StepNumber, ErrorText, FunctionName, TaskID, Result);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using AutoMate.Constructs.v11;
 using Xunit;
 
@@ -56,6 +57,33 @@ namespace AutoMate.Tasks.Tests
             task.RemoveManagedTaskProperties();
             other.RemoveManagedTaskProperties();
             Assert.True(task.Equals(other));
+        }
+
+        [Fact]
+        public void EqualModelObjectsHashAlike()
+        {
+            var pairs = new object[][]
+            {
+                new object[] { new Task(), new Task() },
+                new object[] { new Label { Name = "a" }, new Label { Name = "a" } },
+                new object[] { new Variable { Name = "v" }, new Variable { Name = "v" } },
+                new object[] { new Function { Name = "F" }, new Function { Name = "F" } },
+                new object[] { new FunctionParameter { Name = "p" }, new FunctionParameter { Name = "p" } },
+                new object[] { new Attachment("u") { DateAttached = default }, new Attachment("u") { DateAttached = default } },
+                new object[] { new ExecutableStep(null, "<A />"), new ExecutableStep(null, "<A />") },
+                new object[] { new ExecutableBlock(null, "<A />"), new ExecutableBlock(null, "<A />") },
+                new object[] { new Comment { Body = "c" }, new Comment { Body = "c" } },
+                new object[] { new Region(null), new Region(null) },
+                new object[] { new EndRegion(null, "<AMENDREGION />"), new EndRegion(null, "<AMENDREGION />") },
+                new object[] { new ManagedTaskConstruct(), new ManagedTaskConstruct() },
+                new object[] { new ManagedTaskErrorRecordConstruct(), new ManagedTaskErrorRecordConstruct() },
+            };
+
+            foreach (var pair in pairs)
+            {
+                Assert.True(pair[0].Equals(pair[1]), pair[0].GetType().Name);
+                Assert.Single(new HashSet<object>(pair));
+            }
         }
     }
 }
