@@ -50,7 +50,7 @@ namespace AutoMate.Tasks.Search
                 {
                     m_LastOccurrencePosition -= MatchLength;
                 }
-                else if (m_IsSearchUp && m_LastOccurrencePosition != 0 && m_LastOccurrencePosition + MatchLength + 1 < SearchText.Length)
+                else if (m_IsSearchUp && m_LastOccurrencePosition != 0 && m_LastOccurrencePosition != int.MaxValue && m_LastOccurrencePosition + MatchLength + 1 < SearchText.Length)
                 {
                     m_LastOccurrencePosition += MatchLength;
                 }
@@ -61,6 +61,7 @@ namespace AutoMate.Tasks.Search
         {
             m_IsSearchUp = isSearchUp;
             SearchText = fulltext;
+            m_LastMatchFound = false;
             Reset();
             return true;
         }
@@ -74,17 +75,17 @@ namespace AutoMate.Tasks.Search
             {
                 m_LastOccurrencePosition = SearchText.Length;
             }
-            else if (m_IsSearchUp && (m_LastOccurrencePosition == 0 || m_LastOccurrencePosition == int.MaxValue))
+            else if (m_IsSearchUp && m_LastOccurrencePosition == int.MaxValue)
             {
                 m_LastOccurrencePosition = SearchText.Length;
             }
 
             if (wholewords)
             {
+                // Wraps the pattern in whitespace or edge lookarounds; plain text is escaped first,
+                // so its regex characters match themselves.
+                text = String.Format("(?:(?<=^|\\s)(?=\\S)|(?<=\\S|^)(?=\\s)){0}(?:(?<=\\S)(?=\\s|$)|(?<=\\s)(?=\\S|$))", regex ? text : Regex.Escape(text));
                 regex = true;
-                // Wraps the pattern in whitespace or edge lookarounds; the text is not escaped, so
-                // its regex characters take effect.
-                text = String.Format("(?:(?<=^|\\s)(?=\\S)|(?<=\\S|^)(?=\\s)){0}(?:(?<=\\S)(?=\\s|$)|(?<=\\s)(?=\\S|$))", text);
             }
             int index = -1;
             LocationIndex = MatchLength = -1;
@@ -139,9 +140,9 @@ namespace AutoMate.Tasks.Search
             {
                 SearchText = SearchText.Substring(0, LocationIndex) + replacement + SearchText.Substring(LocationIndex + MatchLength);
                 m_LastMatchFound = false;
-                // Resumes after the inserted text so a replacement that contains the pattern is
-                // not matched again.
-                m_LastOccurrencePosition = LocationIndex + replacement.Length;
+                // Resumes past the inserted text, after it going forward and before it going
+                // backward, so a replacement that contains the pattern is not matched again.
+                m_LastOccurrencePosition = m_IsSearchUp ? LocationIndex : LocationIndex + replacement.Length;
                 return true;
             }
 

@@ -91,6 +91,8 @@ namespace AutoMate.Tasks.Search
                 // order, because Reset reads token texts.
                 m_searchList.Clear();
                 m_linebreaks.Clear();
+                m_LastMatchFound = false;
+                m_LastMatchRecord = null;
                 Tokenize(m_document.Root);
                 Reset();
                 FindLineIndexes();
@@ -156,16 +158,15 @@ namespace AutoMate.Tasks.Search
 
         public Boolean Find(String text, Boolean regex, Boolean backwards, Boolean ignorecase, Boolean wholewords)
         {
-            // The original pattern length, taken before the whole-word wrapping, is what direction
-            // changes step by.
-            var length = text.Length;
+            // Direction changes step over the last match, by that match's length.
+            var length = m_LastMatchRecord != null ? m_LastMatchRecord.Length : 0;
             m_IsSearchUp = backwards;
 
             //modify the regex to encompass only whole words separated by whitespace:
             if (wholewords)
             {
+                text = String.Format("(?:(?<=^|\\s)(?=\\S)|(?<=\\S|^)(?=\\s)){0}(?:(?<=\\S)(?=\\s|$)|(?<=\\s)(?=\\S|$))", regex ? text : Regex.Escape(text));
                 regex = true;
-                text = String.Format("(?:(?<=^|\\s)(?=\\S)|(?<=\\S|^)(?=\\s)){0}(?:(?<=\\S)(?=\\s|$)|(?<=\\s)(?=\\S|$))", text);
             }
 
             m_LastMatchFound = false;
@@ -177,7 +178,8 @@ namespace AutoMate.Tasks.Search
 
 
                 // Before the loop, skip the current token if it is already used up in this
-                // direction.
+                // direction; a search that ran past either end starts again from the token at that end.
+                m_currentTokenIndex = Math.Max(0, Math.Min(m_currentTokenIndex, m_searchList.Count - 1));
                 SearchToken st = m_searchList[m_currentTokenIndex];
                 if (m_IsSearchUp)
                 {
@@ -211,7 +213,7 @@ namespace AutoMate.Tasks.Search
                         else
                         {
                             token.LastOccurrencePosition += length;
-                            if (token.LastOccurrencePosition >= token.Text.Length - 1)
+                            if (token.LastOccurrencePosition >= token.Text.Length)
                             {
                                 token.LastOccurrencePosition = 0;
                                 m_currentTokenIndex += indexincrement;
@@ -298,9 +300,9 @@ namespace AutoMate.Tasks.Search
                 LocationIndex = m_LastMatchRecord.GlobalOffset;
                 MatchLength = m_LastMatchRecord.Length;
                 m_LastMatchFound = false;
-                // Resumes after the inserted text so a replacement that contains the pattern is
-                // not matched again.
-                m_searchList[m_currentTokenIndex].LastOccurrencePosition = m_LastMatchRecord.StartPosition + replacement.Length;
+                // Resumes past the inserted text, after it going forward and before it going
+                // backward, so a replacement that contains the pattern is not matched again.
+                m_searchList[m_currentTokenIndex].LastOccurrencePosition = m_IsSearchUp ? m_LastMatchRecord.StartPosition : m_LastMatchRecord.StartPosition + replacement.Length;
                 return true;
             }
             else
@@ -347,19 +349,21 @@ namespace AutoMate.Tasks.Search
                 foreach (XElement el in root.Elements())
                 {
                     Tokenize(el);
-                    // Children are tokenized before their own text token, so nested text is found
-                    // before the text of the parent element.
-                    if (!String.IsNullOrEmpty(el.Value))
+                    // Each child's text token follows its attributes; one that holds elements has
+                    // none, as its Value is only the text of those elements.
+                    if (!el.HasElements && !String.IsNullOrEmpty(el.Value))
                     {
                         m_searchList.Add(new ElementSearchToken { Element = el });
                     }
                 }
             }
-            else if (!root.IsEmpty && root.LastNode.NodeType == XmlNodeType.CDATA)
+            // A child's text token is added by its parent's loop above, so only the root adds
+            // its own here.
+            else if (root.Parent == null && !root.IsEmpty && root.LastNode?.NodeType == XmlNodeType.CDATA)
             {
                 m_searchList.Add(new ElementSearchToken { Element = root });
             }
-            else if (!root.IsEmpty && !String.IsNullOrWhiteSpace(root.Value))
+            else if (root.Parent == null && !root.IsEmpty && !String.IsNullOrWhiteSpace(root.Value))
             {
                 m_searchList.Add(new ElementSearchToken { Element = root });
             }
