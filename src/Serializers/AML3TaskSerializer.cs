@@ -91,7 +91,7 @@ namespace AutoMate.Tasks.Serializers {
                     // the reader splits off.
                     if (node.InnerText.Contains("AM_VERSIONID")) {
                         string[] splitString = node.InnerText.Split(new string[] { "AM_VERSIONID=" }, StringSplitOptions.None);
-                        node.InnerText = splitString[1];
+                        node.InnerText = splitString[0];
                     }
                     // add id to the end..
                     node.InnerText += String.Format("{0}={1}", "AM_VERSIONID", step.VersionId);

@@ -3,6 +3,7 @@ using AutoMate.Utilities.v11;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -49,9 +50,9 @@ public class DefaultTaskSerializer : TaskSerializer
     }
 
     /// <summary>
-    /// Adds a block's steps to parent in order, each after a newline with blockLevel + 1 tabs and
-    /// then the step's Indentation in spaces. Regions are flattened into their parent, so they need
-    /// no element of their own.
+    /// Adds a block's steps to parent in order, each after a newline and the step's Indentation in
+    /// tabs and spaces. Regions are flattened into their parent, so they need no element of their
+    /// own.
     /// </summary>
     private void WriteBlock(XmlNode parent, IStepBlock block, int blockLevel = 1)
     {
@@ -84,17 +85,21 @@ public class DefaultTaskSerializer : TaskSerializer
                 }
 
                 elemToAppend = xmldoc.DocumentElement;
+                // A disabled block gets AM_ENABLED set to false, as a step does; an enabled one
+                // drops the AM_ENABLED that its markup kept from the file.
+                if (step.IsDisabled) ((XmlElement)elemToAppend).SetAttribute("AM_ENABLED", AmlUtilities.StringFromBoolean(false));
+                else ((XmlElement)elemToAppend).RemoveAttribute("AM_ENABLED");
 
                 WriteBlock(elemToAppend, elem, blockLevel + 1);
 
                 // The whitespace after the last child puts the block's closing tag on its own
-                // line.
-                elemToAppend.AppendChild(xmldoc.CreateWhitespace(GetWhiteSpaceContent(blockLevel + 1, step.Indentation)));
+                // line, under its opening tag.
+                elemToAppend.AppendChild(xmldoc.CreateWhitespace(GetWhiteSpaceContent(step.Indentation / TabSpacing, step.Indentation % TabSpacing)));
             }
             else if (step is Region region)
             {
-                // Write a newline
-                parent.AppendChild(doc.CreateWhitespace(GetWhiteSpaceContent(blockLevel + 1, step.Indentation)));
+                // Write a newline, then the Indentation as the tabs and spaces it was read from
+                parent.AppendChild(doc.CreateWhitespace(GetWhiteSpaceContent(step.Indentation / TabSpacing, step.Indentation % TabSpacing)));
 
                 // Regions are special, we don't append an element to the parent, but rather
                 // a comment that marks the start, recursively serialize the internals
@@ -160,7 +165,8 @@ public class DefaultTaskSerializer : TaskSerializer
 
             if (elemToAppend != null)
             {
-                parent.AppendChild(doc.CreateWhitespace(GetWhiteSpaceContent(blockLevel + 1, step.Indentation)));
+                // The Indentation is written as the tabs and spaces that ReadNodes reads it from.
+                parent.AppendChild(doc.CreateWhitespace(GetWhiteSpaceContent(step.Indentation / TabSpacing, step.Indentation % TabSpacing)));
                 // ImportNode with deep = true is needed because elemToAppend belongs to another
                 // document. Appending it directly would throw.
                 parent.AppendChild(doc.ImportNode(elemToAppend, true));
@@ -242,10 +248,9 @@ public class DefaultTaskSerializer : TaskSerializer
             AppendAttr(n, "ATTACHMENTPATH", a.SourceUri.LocalPath);
             AppendAttr(n, "ATTACHMENTNAME", a.Name);
             AppendAttr(n, "ATTACHMENTDESCRIPTION", a.Description);
-            // The date is stored as an OLE Automation number in local time and converted with the
-            // current culture. ReadAttachments parses it back with double.Parse, also in the
-            // current culture.
-            AppendAttr(n, "ATTACHMENTDATE", a.DateAttached.LocalDateTime.ToOADate());
+            // The date is stored as an OLE Automation number in local time, with a '.' for its
+            // decimal point whatever the culture. ReadAttachments parses it back the same way.
+            AppendAttr(n, "ATTACHMENTDATE", a.DateAttached.LocalDateTime.ToOADate().ToString(CultureInfo.InvariantCulture));
         }
     }
 
@@ -368,7 +373,8 @@ public class DefaultTaskSerializer : TaskSerializer
                 SourceUri = new Uri(elem.GetAttribute("ATTACHMENTPATH")),
                 Name = elem.GetAttribute("ATTACHMENTNAME"),
                 Description = elem.GetAttribute("ATTACHMENTDESCRIPTION"),
-                DateAttached = DateTime.FromOADate(double.Parse(elem.GetAttribute("ATTACHMENTDATE")))
+                // A file saved where the decimal point is a comma is read the same way.
+                DateAttached = DateTime.FromOADate(double.Parse(elem.GetAttribute("ATTACHMENTDATE").Replace(',', '.'), CultureInfo.InvariantCulture))
             };
 
             // A repeated ATTACHMENTID throws when it is added to the dictionary.
@@ -729,8 +735,8 @@ public class DefaultTaskSerializer : TaskSerializer
                                     // The block keeps only the element's opening markup:
                                     // everything from the first appearance of InnerXml onward is
                                     // cut off. WriteBlock then adds the closing slash back if it
-                                    // needs one.
-                                    var subblockRoot = new ExecutableBlock(block, xmlNode.OuterXml.Remove(xmlNode.OuterXml.IndexOf(xmlNode.InnerXml)));
+                                    // needs one. A block with no content keeps its whole element.
+                                    var subblockRoot = new ExecutableBlock(block, xmlNode.InnerXml.Length == 0 ? xmlNode.OuterXml : xmlNode.OuterXml.Remove(xmlNode.OuterXml.IndexOf(xmlNode.InnerXml)));
                                     // The block's own step is counted before its children, so a
                                     // region limit includes the block node itself.
                                     stepsRead++;
@@ -838,9 +844,10 @@ public class DefaultTaskSerializer : TaskSerializer
                             IsExpanded = regionInfo.IsExpanded,
                             RecordingId = regionInfo.RecordingId
                         };
-                        // The region's count is read by ReadNodes, so the steps inside it are not
-                        // marked disabled, only the region itself.
+                        // The region's count is read by ReadNodes, so the steps inside it are
+                        // marked disabled here, as the region itself is below.
                         var reads = ReadNodes(startNode, i + 1, childCount, region, pc, ref stepsRead);
+                        foreach (var regionStep in region.Steps) regionStep.IsDisabled = true;
                         i += reads;
                         readsUsed += reads;
 
@@ -914,7 +921,7 @@ public class DefaultTaskSerializer : TaskSerializer
                             case ActivityType.Compound:
                             case ActivityType.Loop:
                                 {
-                                    var subblockRoot = new ExecutableBlock(block, xmlNode.OuterXml.Remove(xmlNode.OuterXml.IndexOf(xmlNode.InnerXml)));
+                                    var subblockRoot = new ExecutableBlock(block, xmlNode.InnerXml.Length == 0 ? xmlNode.OuterXml : xmlNode.OuterXml.Remove(xmlNode.OuterXml.IndexOf(xmlNode.InnerXml)));
                                     stepsRead++;
                                     ReadNodes(xmlNode, 0, int.MaxValue, subblockRoot, pc, ref stepsRead);
 

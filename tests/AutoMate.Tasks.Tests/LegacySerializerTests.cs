@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using AutoMate.Tasks.Serializers;
@@ -84,12 +85,46 @@ namespace AutoMate.Tasks.Tests
             Assert.Equal("0", Assert.Single(task.Variables).DefaultValue);
             Assert.Equal(new byte[] { 1, 2, 3 }, Assert.Single(task.Attachments).Content);
 
-            var again = serializer.Deserialize(serializer.Serialize(task), pc);
+            // Saved where the decimal separator is a comma, read back where it is a dot.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var saved = serializer.Serialize(task);
+            CultureInfo.CurrentCulture = culture;
+            Assert.Contains("ATTACHMENTDATE=\"46000.5\"", saved);
+            Assert.True(serializer.Deserialize(LegacyTask.Replace("46000.5", "46000,5"), pc).Attachments[0].Equals(task.Attachments[0]));
+            var again = serializer.Deserialize(saved, pc);
             Assert.Equal(ExpectedSteps, Describe(again.GetMainFunction().Steps));
+            Assert.Equal(Indents(task.GetMainFunction().Steps), Indents(again.GetMainFunction().Steps));
             Assert.True(again.Variables[0].Equals(task.Variables[0]));
             Assert.True(again.Attachments[0].Equals(task.Attachments[0]));
             Assert.Equal(AccessLevel.Private, again.GetMainFunction().Accessibility);
             File.Delete(path);
+        }
+
+        static IEnumerable<int> Indents(IEnumerable<IStep> steps)
+        {
+            return steps.SelectMany(step => step is IStepBlock block ? Indents(block.Steps).Prepend(step.Indentation) : new[] { step.Indentation });
+        }
+
+        [Fact]
+        public void LegacyBlocksKeepEmptyMarkupAndTheirDisabledState()
+        {
+            var pc = new PluginCoordinator(AppContext.BaseDirectory);
+            var serializer = new DefaultTaskSerializer();
+            var task = serializer.Deserialize("<AMTASK><AMFUNCTION NAME=\"Main\"><AMIF EXPRESSION=\"1\" />"
+                + "<AMLOOP TIMES=\"2\" AM_ENABLED=\"NO\"><AMVARIABLE NAME=\"x\" /></AMLOOP>"
+                + "<!--" + Environment.NewLine + "<AMIF EXPRESSION=\"2\" />" + Environment.NewLine + "--></AMFUNCTION></AMTASK>", pc);
+            var steps = task.GetMainFunction().Steps;
+            Assert.Equal("<AMIF EXPRESSION=\"1\" />", ((ExecutableBlock)steps[0]).Aml);
+            Assert.True(steps[1].IsDisabled);
+            Assert.Equal("<AMIF EXPRESSION=\"2\" />", ((ExecutableBlock)steps[2]).Aml);
+
+            steps[0].IsDisabled = true;
+            steps[1].IsDisabled = false;
+            var again = serializer.Deserialize(serializer.Serialize(task), pc).GetMainFunction().Steps;
+
+            Assert.Equal(new[] { true, false, true }, again.Select(step => step.IsDisabled));
+            Assert.Equal("ExecutableStep <AMVARIABLE NAME=\"x\" />", Describe(((ExecutableBlock)again[1]).Steps).Single());
         }
 
         [Fact]
