@@ -178,7 +178,8 @@ namespace AutoMate.Tasks.Search
 
 
                 // Before the loop, skip the current token if it is already used up in this
-                // direction; a search that ran past either end starts again from the token at that end.
+                // direction; a search that ran past either end starts again from the token at
+                // that end.
                 m_currentTokenIndex = Math.Max(0, Math.Min(m_currentTokenIndex, m_searchList.Count - 1));
                 SearchToken st = m_searchList[m_currentTokenIndex];
                 if (m_IsSearchUp)
