@@ -65,23 +65,21 @@ public class DefaultTaskSerializer : TaskSerializer
             var step = block.Steps[i];
             XmlNode elemToAppend = null;
 
-            if (step is ExecutableBlock block1)
+            if (step is ExecutableBlock executableBlock)
             {
-                // target elem for step
-                var elem = block1;
                 // The block's own element comes from its Aml and goes in its own document, so it
                 // is imported into doc once, along with its children, when it is appended below.
                 var xmldoc = new XmlDocument();
                 try
                 {
-                    xmldoc.LoadXml(elem.Aml);
+                    xmldoc.LoadXml(executableBlock.Aml);
                 }
                 catch
                 {
                     // Aml that fails to parse is taken to be an open tag with no close, such as
                     // "<AMIF ...>", and is made self-closing by putting '/' before its last '>'.
                     // If this also fails, the exception passes to the caller.
-                    xmldoc.LoadXml((elem.Aml.Insert(elem.Aml.LastIndexOf('>'), "/")));
+                    xmldoc.LoadXml(executableBlock.Aml.Insert(executableBlock.Aml.LastIndexOf('>'), "/"));
                 }
 
                 elemToAppend = xmldoc.DocumentElement;
@@ -90,7 +88,7 @@ public class DefaultTaskSerializer : TaskSerializer
                 if (step.IsDisabled) ((XmlElement)elemToAppend).SetAttribute("AM_ENABLED", AmlUtilities.StringFromBoolean(false));
                 else ((XmlElement)elemToAppend).RemoveAttribute("AM_ENABLED");
 
-                WriteBlock(elemToAppend, elem, blockLevel + 1);
+                WriteBlock(elemToAppend, executableBlock, blockLevel + 1);
 
                 // The whitespace after the last child puts the block's closing tag on its own
                 // line, under its opening tag.
@@ -103,18 +101,17 @@ public class DefaultTaskSerializer : TaskSerializer
 
                 // Regions are special, we don't append an element to the parent, but rather
                 // a comment that marks the start, recursively serialize the internals
-                var region1 = region;
                 // The leading space sets the comment text apart from "<!--". The count from
                 // GetInternalStepNumbers is stored in the comment so ReadNodes knows how many
                 // steps after the marker belong to the region.
-                var commentText = ' ' + Region.GenerateXmlNodeAml(region1.Description, region1.IsExpanded, GetInternalStepNumbers(region1.Steps), region1.RecordingId);
+                var commentText = ' ' + Region.GenerateXmlNodeAml(region.Description, region.IsExpanded, GetInternalStepNumbers(region.Steps), region.RecordingId);
                 var comment = doc.CreateComment(commentText);
 
                 // Write a comment with the region info
                 parent.AppendChild(comment);
 
                 // Recursively write the internal steps
-                WriteBlock(parent, region1, blockLevel);
+                WriteBlock(parent, region, blockLevel);
 
                 // bail
                 continue;
@@ -122,25 +119,22 @@ public class DefaultTaskSerializer : TaskSerializer
             }
             else if (step is Comment comment)
             {
-                var comment1 = comment;
                 // The body goes in as it is. A body that starts and ends with a newline is read
                 // back as a disabled section instead of a comment.
-                elemToAppend = doc.CreateComment(comment1.Body);
+                elemToAppend = doc.CreateComment(comment.Body);
             }
             else if (step is Label label)
             {
-                var label1 = label;
                 var labelElem = doc.CreateElement("AMLABEL");
-                AppendAttr(labelElem, "LABELNAME", label1.Name);
+                AppendAttr(labelElem, "LABELNAME", label.Name);
                 elemToAppend = labelElem;
             }
-            else if (step is ExecutableStep step1)
+            else if (step is ExecutableStep executableStep)
             {
-                var step2 = step1;
                 var xdoc = new XmlDocument();
                 // The Aml must be well-formed XML. Unlike the block case above, there is no
                 // fallback, so a parse error here stops serialization.
-                xdoc.LoadXml(step2.Aml);
+                xdoc.LoadXml(executableStep.Aml);
                 elemToAppend = xdoc.DocumentElement;
 
                 // A disabled step keeps its element and gets AM_ENABLED set to false. Any existing
@@ -621,7 +615,7 @@ public class DefaultTaskSerializer : TaskSerializer
                 {
                     indent = 0; // if nothing was found, nothing was set
                 }
-                var subSpace = xmlNode.Value.Substring(indent).Replace(Environment.NewLine, string.Empty).Replace("\t", "       ");
+                var subSpace = xmlNode.Value.Substring(indent).Replace(Environment.NewLine, string.Empty).Replace("\t", new string(' ', TabSpacing));
                 indent = subSpace.Length;
             }
             else if (xmlNode is XmlComment comment)
@@ -636,10 +630,9 @@ public class DefaultTaskSerializer : TaskSerializer
                 else
                 {
                     //possible region
-                    var comment1 = comment;
                     try
                     {
-                        (string Description, bool IsExpanded, int InternalCount, string RecordingId) regionInfo = Region.ParseXmlNodeAml(comment1.Data);
+                        (string Description, bool IsExpanded, int InternalCount, string RecordingId) regionInfo = Region.ParseXmlNodeAml(comment.Data);
 
                         var childCount = regionInfo.InternalCount;
                         var region = new Region(block)
@@ -657,7 +650,7 @@ public class DefaultTaskSerializer : TaskSerializer
                     }
                     catch (Exception)
                     {
-                        step = new Comment(block) { Body = comment1.Data };
+                        step = new Comment(block) { Body = comment.Data };
                     }
                 }
             }
@@ -722,8 +715,8 @@ public class DefaultTaskSerializer : TaskSerializer
                     }
                     else
                     {
-                        var aattribute = AmPluginComponent.GetFirstAttribute<ActivityAttribute>(activity.GetType());
-                        switch (aattribute.Type)
+                        var activityAttribute = AmPluginComponent.GetFirstAttribute<ActivityAttribute>(activity.GetType());
+                        switch (activityAttribute.Type)
                         {
                             case ActivityType.Expression:
                                 break;
@@ -758,10 +751,10 @@ public class DefaultTaskSerializer : TaskSerializer
 
                 if (step != null)
                 {
-                    var comp = elem.GetAttribute("AM_ENABLED");
+                    var enabled = elem.GetAttribute("AM_ENABLED");
                     // A step is disabled only when AM_ENABLED is present and reads as false. A
                     // missing or empty value means enabled.
-                    step.IsDisabled = !string.IsNullOrEmpty(comp) && !AmlUtilities.BooleanFromStringValue(comp, false);
+                    step.IsDisabled = !string.IsNullOrEmpty(enabled) && !AmlUtilities.BooleanFromStringValue(enabled, false);
                 }
             }
 
@@ -819,7 +812,7 @@ public class DefaultTaskSerializer : TaskSerializer
                 {
                     indent = 0; // if nothing was found, nothing was set
                 }
-                var subSpace = xmlNode.Value.Substring(indent).Replace(Environment.NewLine, string.Empty).Replace("\t", "       ");
+                var subSpace = xmlNode.Value.Substring(indent).Replace(Environment.NewLine, string.Empty).Replace("\t", new string(' ', TabSpacing));
                 indent = subSpace.Length;
             }
             else if (xmlNode is XmlComment comment)
@@ -832,10 +825,9 @@ public class DefaultTaskSerializer : TaskSerializer
                 else
                 {
                     //possible region
-                    var comment1 = comment;
                     try
                     {
-                        (string Description, bool IsExpanded, int InternalCount, string RecordingId) regionInfo = Region.ParseXmlNodeAml(comment1.Data);
+                        (string Description, bool IsExpanded, int InternalCount, string RecordingId) regionInfo = Region.ParseXmlNodeAml(comment.Data);
 
                         var childCount = regionInfo.InternalCount;
                         var region = new Region(block)
@@ -855,7 +847,7 @@ public class DefaultTaskSerializer : TaskSerializer
                     }
                     catch (Exception)
                     {
-                        step = new Comment(block) { Body = comment1.Data };
+                        step = new Comment(block) { Body = comment.Data };
                     }
                 }
             }
@@ -911,8 +903,8 @@ public class DefaultTaskSerializer : TaskSerializer
                     }
                     else
                     {
-                        var aattribute = AmPluginComponent.GetFirstAttribute<ActivityAttribute>(activity.GetType());
-                        switch (aattribute.Type)
+                        var activityAttribute = AmPluginComponent.GetFirstAttribute<ActivityAttribute>(activity.GetType());
+                        switch (activityAttribute.Type)
                         {
                             case ActivityType.Expression:
                                 break;
