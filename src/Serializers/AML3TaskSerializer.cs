@@ -145,26 +145,26 @@ namespace AutoMate.Tasks.Serializers {
                     }
                 } else if (step is Region) {
                     var region = (Region)step;
-                    var el1 = elementDoc.CreateElement("AMREGION");
-                    AppendAttr(el1, cs("NAME"), region.Description);
+                    var regionNode = elementDoc.CreateElement("AMREGION");
+                    AppendAttr(regionNode, cs("NAME"), region.Description);
                     if (!region.IsExpanded)
-                        AppendAttr(el1, cs("COLLAPSED"), AmlUtilities.YesNoStringFromBoolean(true, false));
+                        AppendAttr(regionNode, cs("COLLAPSED"), AmlUtilities.YesNoStringFromBoolean(true, false));
                     if (!String.IsNullOrEmpty(region.RecordingId)) {
-                        AppendAttr(el1, cs("RECORDINGID"), region.RecordingId);
+                        AppendAttr(regionNode, cs("RECORDINGID"), region.RecordingId);
                     }
                     parent.AppendChild(elementDoc.CreateWhitespace(GetWhiteSpaceContent(0, step.Indentation)));
-                    ApplyStepIdAttribute(el1, step, isVersioned);
-                    parent.AppendChild(el1);
+                    ApplyStepIdAttribute(regionNode, step, isVersioned);
+                    parent.AppendChild(regionNode);
                     // A region's steps are written as flat siblings at the same level, followed in
                     // the list by its EndRegion step.
                     WriteBlock(parent, region, isVersioned, blockLevel);
                 } else if (step is EndRegion) {
                     var endRegion = (EndRegion)step;
-                    var el1 = elementDoc.CreateElement("AMENDREGION");
+                    var endRegionNode = elementDoc.CreateElement("AMENDREGION");
                     if (!String.IsNullOrEmpty(endRegion.RecordingId)) {
-                        el1.SetAttribute("RECORDINGID", endRegion.RecordingId);
+                        endRegionNode.SetAttribute("RECORDINGID", endRegion.RecordingId);
                     }
-                    el = el1;
+                    el = endRegionNode;
 
                 } else if (step is Comment) {
                     var comment = (Comment)step;
@@ -310,11 +310,11 @@ namespace AutoMate.Tasks.Serializers {
                 XmlElement runAsNode = elementDoc.CreateElement(cs("RunAs"));
                 // Only values different from the reader's defaults are written: logged-on user for
                 // WhenLoggedOn and WhenLocked, do-not-run for WhenLoggedOff.
-                if ((ManagedTaskProperties.OnLogged != RunAsUser.LoggedOnUser)) {
+                if (ManagedTaskProperties.OnLogged != RunAsUser.LoggedOnUser) {
                     string attName = cs("WhenLoggedOn");
                     AppendAttr(runAsNode, attName, this.RunAsUserToString(ManagedTaskProperties.OnLogged));
                 }
-                if ((ManagedTaskProperties.OnLogoff != RunAsUser.DoNotRun)) {
+                if (ManagedTaskProperties.OnLogoff != RunAsUser.DoNotRun) {
                     string attName = cs("WhenLoggedOff");
                     AppendAttr(runAsNode, attName, this.RunAsUserToString(ManagedTaskProperties.OnLogoff));
                 }
@@ -347,7 +347,6 @@ namespace AutoMate.Tasks.Serializers {
                     if (ManagedTaskProperties.PriorityWaitTimeOut > 0)
                         AppendAttr(priorityNode, cs("WaitTimeOut"), ManagedTaskProperties.PriorityWaitTimeOut);
                     if (ManagedTaskProperties.PriorityAction != PriorityAction.Queue) {
-                        string attName = cs("Action");
                         AppendAttr(priorityNode, cs("Action"), ManagedTaskProperties.PriorityAction.ToString().ToLower());
                     }
                     if (ManagedTaskProperties.ConcurrencyType != CountLimitationType.None)
@@ -507,39 +506,39 @@ namespace AutoMate.Tasks.Serializers {
             XmlElement varsNode = elementDoc.CreateElement(cs("TaskVariables"));
             parent.AppendChild(varsNode);
             foreach (Variable v in task.Variables) {
-                XmlElement varsNode2 = elementDoc.CreateElement(cs("TaskVariable"));
-                varsNode.AppendChild(varsNode2);
-                AppendAttr(varsNode2, cs("Name"), v.Name);
+                XmlElement varNode = elementDoc.CreateElement(cs("TaskVariable"));
+                varsNode.AppendChild(varNode);
+                AppendAttr(varNode, cs("Name"), v.Name);
                 if (!String.IsNullOrEmpty(v.Description))
-                    AppendAttr(varsNode2, cs("Description"), v.Description);
+                    AppendAttr(varNode, cs("Description"), v.Description);
                 if (!String.IsNullOrEmpty(v.DefaultValue))
-                    AppendAttr(varsNode2, cs("Default"), v.DefaultValue);
+                    AppendAttr(varNode, cs("Default"), v.DefaultValue);
 
                 //  only output text type for variables
                 if (v.Type == AMVariableType.Variable) {
                     // Text type is written only for plain variables and only when it is not Auto.
                     // Arrays and datasets write their Type instead.
                     if (v.TextType != VariableTextType.Auto) {
-                        AppendAttr(varsNode2, cs("TextType"), v.TextType.ToString().ToLower());
+                        AppendAttr(varNode, cs("TextType"), v.TextType.ToString().ToLower());
                     }
                 } else {
-                    AppendAttr(varsNode2, cs("Type"), v.Type.ToString().ToLower());
+                    AppendAttr(varNode, cs("Type"), v.Type.ToString().ToLower());
                 }
 
                 // Only output Access if it's a Private variable.
                 if (v.Accessibility != AccessLevel.Public) {
-                    AppendAttr(varsNode2, cs("Access"), v.Accessibility.ToString().ToLower());
+                    AppendAttr(varNode, cs("Access"), v.Accessibility.ToString().ToLower());
                 }
                 // Dimension sizes of zero or less are omitted, and the reader keeps its defaults
                 // for them.
                 if (v.XSize > 0) {
-                    AppendAttr(varsNode2, cs("XSize"), v.XSize);
+                    AppendAttr(varNode, cs("XSize"), v.XSize);
                 }
                 if (v.YSize > 0) {
-                    AppendAttr(varsNode2, cs("YSize"), v.YSize);
+                    AppendAttr(varNode, cs("YSize"), v.YSize);
                 }
                 if (v.ZSize > 0) {
-                    AppendAttr(varsNode2, cs("ZSize"), v.ZSize);
+                    AppendAttr(varNode, cs("ZSize"), v.ZSize);
                 }
             }
         }
@@ -553,12 +552,12 @@ namespace AutoMate.Tasks.Serializers {
             space.Append(Environment.NewLine);
 
             // Produce tab spaces first
-            for (int i1 = 0; i1 < tabNumber; i1++) {
+            for (int i = 0; i < tabNumber; i++) {
                 space.Append("\t");
             }
 
             // Then produce single spaces
-            for (int i1 = 0; i1 < spaceNumber; i1++) {
+            for (int i = 0; i < spaceNumber; i++) {
                 space.Append(" ");
             }
 
@@ -746,13 +745,13 @@ namespace AutoMate.Tasks.Serializers {
                 foreach (XmlAttribute taskPropertiesAtt in taskPropertiesNode.Attributes) {
                     string attName = cs(taskPropertiesAtt.Name);
                     if (attName == cs("Id")) {
-                        managedTaskProperties.ID = (string)taskPropertiesAtt.Value;
+                        managedTaskProperties.ID = taskPropertiesAtt.Value;
                     } else if (attName == cs("Name")) {
-                        managedTaskProperties.Name = (string)taskPropertiesAtt.Value;
+                        managedTaskProperties.Name = taskPropertiesAtt.Value;
                     } else if (attName == cs("Path")) {
-                        managedTaskProperties.Path = (string)taskPropertiesAtt.Value;
+                        managedTaskProperties.Path = taskPropertiesAtt.Value;
                     } else if (attName == cs("Enabled")) {
-                        managedTaskProperties.Enabled = AmlUtilities.BooleanFromStringValue((string)taskPropertiesAtt.Value, managedTaskProperties.Enabled);
+                        managedTaskProperties.Enabled = AmlUtilities.BooleanFromStringValue(taskPropertiesAtt.Value, managedTaskProperties.Enabled);
                     }
                 }
 
@@ -772,7 +771,7 @@ namespace AutoMate.Tasks.Serializers {
                         } else if (attName == cs("TaskTimeout")) {
                             managedTaskProperties.TaskTimeout = Convert.ToInt32(runPropertiesAtt.Value);
                         } else if (attName == cs("RunElevated")) {
-                            managedTaskProperties.RunAsElevated = AmlUtilities.BooleanFromStringValue((string)runPropertiesAtt.Value, managedTaskProperties.RunAsElevated);
+                            managedTaskProperties.RunAsElevated = AmlUtilities.BooleanFromStringValue(runPropertiesAtt.Value, managedTaskProperties.RunAsElevated);
                         }
                     }
 
@@ -874,11 +873,11 @@ namespace AutoMate.Tasks.Serializers {
                         foreach (XmlAttribute protectionAtt in protectionNode.Attributes) {
                             string attName = cs(protectionAtt.Name);
                             if (attName == cs("ManualRun"))
-                                managedTaskProperties.PasswordProtectedExecute = AmlUtilities.BooleanFromStringValue((string)protectionAtt.Value, managedTaskProperties.PasswordProtectedExecute);
+                                managedTaskProperties.PasswordProtectedExecute = AmlUtilities.BooleanFromStringValue(protectionAtt.Value, managedTaskProperties.PasswordProtectedExecute);
                             else if (attName == cs("View"))
-                                managedTaskProperties.PasswordProtectedRead = AmlUtilities.BooleanFromStringValue((string)protectionAtt.Value, managedTaskProperties.PasswordProtectedRead);
+                                managedTaskProperties.PasswordProtectedRead = AmlUtilities.BooleanFromStringValue(protectionAtt.Value, managedTaskProperties.PasswordProtectedRead);
                             else if (attName == cs("Modify"))
-                                managedTaskProperties.PasswordProtectedWrite = AmlUtilities.BooleanFromStringValue((string)protectionAtt.Value, managedTaskProperties.PasswordProtectedWrite);
+                                managedTaskProperties.PasswordProtectedWrite = AmlUtilities.BooleanFromStringValue(protectionAtt.Value, managedTaskProperties.PasswordProtectedWrite);
                             else if (attName == cs("Password"))
                                 managedTaskProperties.ProtectionPassword = StringManager.DecryptAutoMateString(protectionAtt.Value, "<protection-password-key>");
                         }
@@ -913,7 +912,7 @@ namespace AutoMate.Tasks.Serializers {
                             else if (attName == cs("From"))
                                 managedTaskProperties.ErrorNotifyEmailFromAddress = emailAtt.Value;
                             else if (attName == cs("AttachTask"))
-                                managedTaskProperties.ErrorNotifyEmailAttachTask = AmlUtilities.BooleanFromStringValue((string)emailAtt.Value, managedTaskProperties.ErrorNotifyEmailAttachTask);
+                                managedTaskProperties.ErrorNotifyEmailAttachTask = AmlUtilities.BooleanFromStringValue(emailAtt.Value, managedTaskProperties.ErrorNotifyEmailAttachTask);
                         }
                     }
                     var logFileNode = GetOnlyOneNode(onErrNode, cs("LogFile"), false);
@@ -925,7 +924,7 @@ namespace AutoMate.Tasks.Serializers {
                             else if (attName == cs("DateMask"))
                                 managedTaskProperties.ErrorLogFileDateTimeMask = logFileAtt.Value;
                             else if (attName == cs("IncrementName"))
-                                managedTaskProperties.ErrorLogFileIncrement = AmlUtilities.BooleanFromStringValue((string)logFileAtt.Value, managedTaskProperties.ErrorLogFileIncrement);
+                                managedTaskProperties.ErrorLogFileIncrement = AmlUtilities.BooleanFromStringValue(logFileAtt.Value, managedTaskProperties.ErrorLogFileIncrement);
                         }
                     }
 
@@ -943,7 +942,7 @@ namespace AutoMate.Tasks.Serializers {
                         foreach (XmlAttribute eventLogAtt in eventLogNode.Attributes) {
                             string attName = cs(eventLogAtt.Name);
                             if (attName == cs("ToEventLog"))
-                                managedTaskProperties.ErrorWriteToWindowsEventLog = AmlUtilities.BooleanFromStringValue((string)eventLogAtt.Value, managedTaskProperties.ErrorWriteToWindowsEventLog);
+                                managedTaskProperties.ErrorWriteToWindowsEventLog = AmlUtilities.BooleanFromStringValue(eventLogAtt.Value, managedTaskProperties.ErrorWriteToWindowsEventLog);
                         }
                     }
                 }
@@ -956,7 +955,7 @@ namespace AutoMate.Tasks.Serializers {
                     foreach (XmlAttribute logAtt in loggingNode.Attributes) {
                         string attName = cs(logAtt.Name);
                         if (attName == cs("ExtendedStepInfo"))
-                            managedTaskProperties.LogExtendedInformation = AmlUtilities.BooleanFromStringValue((string)logAtt.Value, managedTaskProperties.LogExtendedInformation);
+                            managedTaskProperties.LogExtendedInformation = AmlUtilities.BooleanFromStringValue(logAtt.Value, managedTaskProperties.LogExtendedInformation);
                     }
                     var logTextNode = GetOnlyOneNode(loggingNode, cs("Text"), false);
                     if (logTextNode != null) {
@@ -1008,7 +1007,7 @@ namespace AutoMate.Tasks.Serializers {
                 managedTaskProperties.Notes = "";
                 XmlNode detailsNode = GetOnlyOneNode(managedTaskNode, cs("Details"), false);
                 if (detailsNode != null)
-                    managedTaskProperties.Notes = (string)detailsNode.InnerText;
+                    managedTaskProperties.Notes = detailsNode.InnerText;
 
                 // Set the resultant managed task properites into the task class instance
                 task.ReplaceManagedTaskProperties(managedTaskProperties);
@@ -1023,41 +1022,41 @@ namespace AutoMate.Tasks.Serializers {
                     var result = 0;
                     string attName = cs(att.Name);
                     if (attName == cs("Name")) {
-                        v.Name = (string)att.Value;
+                        v.Name = att.Value;
                     } else if (attName == cs("Description")) {
-                        v.Description = (string)att.Value;
+                        v.Description = att.Value;
                     } else if (attName == cs("Type")) {
                         // Variable by default. Override if Array or Dataset.
-                        switch ((string)att.Value) {
+                        switch (att.Value) {
                             case "array": v.Type = AMVariableType.Array; break;
                             case "dataset": v.Type = AMVariableType.Dataset; break;
                             default: v.Type = AMVariableType.Variable; break;
                         }
                     } else if (attName == cs("Access")) {
                         // Public by default. Override if Private.
-                        switch ((string)att.Value) {
+                        switch (att.Value) {
                             case "private": v.Accessibility = AccessLevel.Private; break;
                             default: v.Accessibility = AccessLevel.Public; break;
                         }
                     } else if (attName == cs("Default")) {
-                        v.DefaultValue = (string)att.Value;
+                        v.DefaultValue = att.Value;
                     } else if (attName == cs("XSize")) {
-                        if (int.TryParse((string)att.Value, out result)) {
+                        if (int.TryParse(att.Value, out result)) {
                             v.XSize = result;
                         }
                     } else if (attName == cs("YSize")) {
-                        if (int.TryParse((string)att.Value, out result)) {
+                        if (int.TryParse(att.Value, out result)) {
                             v.YSize = result;
                         }
                     } else if (attName == cs("ZSize")) {
-                        if (int.TryParse((string)att.Value, out result)) {
+                        if (int.TryParse(att.Value, out result)) {
                             v.ZSize = result;
                         }
                     } else if (attName == cs("TextType")) {
                         var textResult = VariableTextType.Auto;
                         // The text type is parsed case-insensitively, and an unknown value keeps
                         // the variable's default.
-                        if (Enum.TryParse<VariableTextType>((string)att.Value, true, out textResult)) {
+                        if (Enum.TryParse<VariableTextType>(att.Value, true, out textResult)) {
                             v.TextType = textResult;
                         }
                     }
@@ -1593,7 +1592,7 @@ namespace AutoMate.Tasks.Serializers {
                     ParseFunctions(xmlDoc, task, pc);
                     // The encrypted payload is cleared only after the functions parse, so a failed
                     // parse leaves the task still encrypted.
-                    task.AMLEncryptedData = (string.Empty);
+                    task.AMLEncryptedData = string.Empty;
                 } catch {
                     throw new Exception("AML could not be decrypted");
                 }
