@@ -78,12 +78,12 @@ namespace AutoMate.Tasks
                     var step = (XmlElement)AmlStepNode;
                     // The cast throws if the first child is not an element (for example an XML
                     // declaration), which the catch also absorbs.
-                    var AmEnabledBool = step.GetAttribute("AM_ENABLED");
+                    var amEnabled = step.GetAttribute("AM_ENABLED");
                     //If we have an AM_ENABLED attribute, we need to update it / migrate it to the new AM_UISTATE
-                    if (!String.IsNullOrEmpty(AmEnabledBool))
+                    if (!String.IsNullOrEmpty(amEnabled))
                     {
                         //Set the Disabled property to whether AM_ENABLED is not true.  If it was false, the Step is enabled.
-                        IsDisabled = !AmlUtilities.BooleanFromStringValue(AmEnabledBool, false);
+                        IsDisabled = !AmlUtilities.BooleanFromStringValue(amEnabled, false);
                         //Now that we have migrated the information from AM_ENABLED, remove this attribute to not pollute new files
                         step.RemoveAttribute("AM_ENABLED");
                         //The existing AML that we have is out of date, update it.

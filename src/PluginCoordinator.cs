@@ -213,10 +213,7 @@ namespace AutoMate.Tasks
 
         public ActivityInfo GetActivityInfo(AmlParam amlParam)
         {
-            string actionName = amlParam.ActionTag;
-			string activityName = amlParam.ActivityId;
-
-            return GetActivityInfo(actionName, activityName, out _);
+            return GetActivityInfo(amlParam.ActionTag, amlParam.ActivityId, out _);
         }
 
         internal ActivityInfo GetActivityInfo(string actionName, string activityName, out bool FoundAction)
@@ -285,12 +282,12 @@ namespace AutoMate.Tasks
 
         protected virtual void InitializeActionModels()
         {
-            foreach (var tagging in ActionTags)
+            foreach (var actionTag in ActionTags)
             {
-                var data = AppPluginsFactoryUI.GetActionData(tagging);
+                var data = AppPluginsFactoryUI.GetActionData(actionTag);
                 if (data == null)
                 {
-                    Debug.WriteLine("Couldnt load action data for {0}", tagging);
+                    Debug.WriteLine("Couldnt load action data for {0}", actionTag);
                     continue;
                 }
 

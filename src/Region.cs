@@ -179,13 +179,12 @@ namespace AutoMate.Tasks
 					// int.Parse throws OverflowException for digit runs too large for an int.
 					int? steps = includeSteps ? int.Parse(match.Groups[3].Value) : (int?)null;
 
-					string collapseGroup = "2";
-					var isExpanded = string.Equals(match.Groups[collapseGroup].Value, "no", StringComparison.InvariantCultureIgnoreCase);
+					var isExpanded = string.Equals(match.Groups[2].Value, "no", StringComparison.InvariantCultureIgnoreCase);
 
-					string recordingIdGroup = includeSteps ? "5" : "4";
+					int recordingIdGroup = includeSteps ? 5 : 4;
 					// Group count is fixed by the pattern, so this always takes the group; with no
 					// RECORDINGID it is "", not null.
-					var recordingId = match.Groups.Count > Convert.ToInt32(recordingIdGroup) ? match.Groups[Convert.ToInt32(recordingIdGroup)].Value : null;
+					var recordingId = match.Groups.Count > recordingIdGroup ? match.Groups[recordingIdGroup].Value : null;
 
 					return (name, isExpanded, steps, recordingId);
 				}

@@ -147,7 +147,7 @@ namespace AutoMate.Tasks
         /// </returns>
         public List<String> FunctionNames()
         {
-            return (from Function x in Functions
+            return (from x in Functions
                     select x.Name).ToList();
         }
 

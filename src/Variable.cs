@@ -52,7 +52,7 @@ namespace AutoMate.Tasks
 			return obj != null && (obj.GetType() == typeof(Variable) && Equals((Variable)obj));
 		}
 		/// <summary>
-		/// Every data member takes part except none; passing null throws.
+		/// Every data member takes part; passing null throws.
 		/// </summary>
 		public bool Equals(Variable theOtherVariable)
 		{

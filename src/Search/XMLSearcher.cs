@@ -379,19 +379,19 @@ namespace AutoMate.Tasks.Search
                 pre = m_linebreaks[token.LineNumber - 1];
             }
             // Counts ampersands that are not among these five entity names.
-            int canonicalLineLength = token.Text.Substring(0, index).Count(c => c == '&')
-                - Regex.Matches(token.Text.Substring(0, index), "&amp;").Cast<Match>().Count()
-                - Regex.Matches(token.Text.Substring(0, index), "&quot;").Cast<Match>().Count()
-                - Regex.Matches(token.Text.Substring(0, index), "&apos;").Cast<Match>().Count()
-                - Regex.Matches(token.Text.Substring(0, index), "&gt;").Cast<Match>().Count()
-                - Regex.Matches(token.Text.Substring(0, index), "&lt;").Cast<Match>().Count();
+            int plainAmpersandCount = token.Text.Substring(0, index).Count(c => c == '&')
+                - Regex.Matches(token.Text.Substring(0, index), "&amp;").Count
+                - Regex.Matches(token.Text.Substring(0, index), "&quot;").Count
+                - Regex.Matches(token.Text.Substring(0, index), "&apos;").Count
+                - Regex.Matches(token.Text.Substring(0, index), "&gt;").Count
+                - Regex.Matches(token.Text.Substring(0, index), "&lt;").Count;
             // Each escaped character takes more room in the markup. Example: '"' becomes "&quot;",
             // six characters instead of one, so five are added.
             var returnVal = token.LinePosition + pre + token.Offset + token.Text.Substring(0, index).Count(c => c == '\"') * 5
                 + token.Text.Substring(0, index).Count(c => c == '\'') * 5
                 + token.Text.Substring(0, index).Count(c => c == '>') * 3
                 + token.Text.Substring(0, index).Count(c => c == '<') * 3
-                + canonicalLineLength * 4;
+                + plainAmpersandCount * 4;
             return returnVal;
         }
     }
