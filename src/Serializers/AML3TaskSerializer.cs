@@ -492,8 +492,8 @@ namespace AutoMate.Tasks.Serializers {
                 // Create the Details node
                 if (!String.IsNullOrEmpty(ManagedTaskProperties.Notes)) {
                     XmlElement detailsNode = elementDoc.CreateElement(cs("Details"));
-                    XmlText textNode2 = elementDoc.CreateTextNode(ManagedTaskProperties.Notes);
-                    detailsNode.AppendChild(textNode2);
+                    XmlText notesText = elementDoc.CreateTextNode(ManagedTaskProperties.Notes);
+                    detailsNode.AppendChild(notesText);
                     parentNode.AppendChild(detailsNode);
                 }
             }
